@@ -41,7 +41,7 @@ namespace Sdrv
             System.Diagnostics.Process.Start(App.AppDataFilename, "-installed");
             Yandex.Metrica.YandexMetrica.ReportEvent("Install", new Dictionary<string, object>
             {
-                {"oneDrive", PathChooser.Path.Contains(PathChooser.GetOneDriveLocation())},
+                {"oneDrive", PathChooser.OneDriveLocation != null && PathChooser.Path.Contains(PathChooser.OneDriveLocation)},
             });
             App.Quit();
         }

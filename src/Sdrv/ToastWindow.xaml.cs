@@ -15,11 +15,31 @@ namespace Sdrv
     partial class ToastWindow
     {
         Storyboard _closeSb;
+        string _link;
+        readonly bool _rememberedAsLast;
 
         public static LastToast LastToast { get; set; }
         public string Path { get; private set; }
         public ImageSource Preview { get; set; }
-        public string Link { get; set; }
+
+        /// <summary>
+        /// Callers set it in an object initializer, after the constructor has remembered this
+        /// toast, so the remembered toast takes the link here.
+        /// </summary>
+        public string Link
+        {
+            get { return _link; }
+            set
+            {
+                _link = value;
+                if (_rememberedAsLast)
+                {
+                    var lastToast = LastToast;
+                    lastToast.Link = value;
+                    LastToast = lastToast;
+                }
+            }
+        }
 
         public static void ShowUploadErrorToast(string message)
         {
@@ -32,17 +52,15 @@ namespace Sdrv
         {
             // Whitespace-only text becomes empty, not null, so the text block stays visible then.
             text = text?.Trim();
+            _rememberedAsLast = rememberAsLast;
             if (rememberAsLast)
             {
-                // Link is captured before callers can set it in an object initializer, so it is
-                // normally null here.
                 LastToast = new LastToast
                 {
                     Timeout = timeout,
                     Caption = caption,
                     Text = text,
-                    Path = path,
-                    Link = this.Link
+                    Path = path
                 };
             }
 
