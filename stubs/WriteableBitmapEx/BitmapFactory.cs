@@ -6,10 +6,6 @@ namespace System.Windows.Media.Imaging
     {
         public static WriteableBitmap ConvertToPbgra32Format(BitmapSource source)
         {
-            if (source.Format == PixelFormats.Pbgra32)
-            {
-                return new WriteableBitmap(source);
-            }
             return new WriteableBitmap(new FormatConvertedBitmap(source, PixelFormats.Pbgra32, null, 0));
         }
     }
