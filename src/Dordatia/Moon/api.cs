@@ -168,7 +168,7 @@ namespace Dordatia.Moon
         {
             // Uses the full bounds of the screen under the mouse pointer.
             var screen = WpfScreen.FromPoint(System.Windows.Forms.Control.MousePosition);
-            MakeScreenshot(new Rect(screen.Bounds.Left, screen.Bounds.Top, screen.Bounds.Width, screen.Bounds.Height), fileName);
+            MakeScreenshot(new Rect(0, 0, screen.Bounds.Width, screen.Bounds.Height), fileName);
         }
 
         public void MakeScreenshot(Rect rect, string fileName)
