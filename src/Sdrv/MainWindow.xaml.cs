@@ -136,20 +136,34 @@ namespace Sdrv
                 try
                 {
                     var version = GetType().Assembly.GetName().Version;
-                    var url = "http://updates.example/Home/Download?z=true&v=" + version;
+                    var url = "https://updates.example/Home/Download?z=true&v=" + version;
 
-                    var archive = new ZipArchive(client.OpenRead(url), ZipArchiveMode.Read);
+                    using (var archive = new ZipArchive(client.OpenRead(url), ZipArchiveMode.Read))
+                    {
+                        var oldName = Path.ChangeExtension(App.CurrentFilename, "old");
+                        File.Delete(oldName);
+                        File.Move(App.CurrentFilename, oldName);
 
-                    var oldName = Path.ChangeExtension(App.CurrentFilename, "old");
-                    File.Delete(oldName);
-                    File.Move(App.CurrentFilename, oldName);
-
-                    archive.ExtractToDirectory(App.CurrentDirectory);
+                        try
+                        {
+                            archive.ExtractToDirectory(App.CurrentDirectory);
+                        }
+                        catch
+                        {
+                            // puts the program file back, so a failed update leaves the old version runnable
+                            File.Delete(App.CurrentFilename);
+                            File.Move(oldName, App.CurrentFilename);
+                            throw;
+                        }
+                    }
 
                     Api.Instance.Log("Updated.");
 
-                    restartMenuItem.Visible = true;
-                    checkForUpdateMenuItem.Visible = false;
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        restartMenuItem.Visible = true;
+                        checkForUpdateMenuItem.Visible = false;
+                    });
 
                     if (notify)
                         Application.Current.Dispatcher.Invoke(() => ToastWindow.ShowRestartToast("New version available", "Please restart MOON to apply changes."));

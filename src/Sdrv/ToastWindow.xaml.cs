@@ -170,7 +170,7 @@ namespace Sdrv
 
         void Grid_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.LeftButton == MouseButtonState.Pressed)
+            if (e.LeftButton == MouseButtonState.Pressed && Path != null)
             {
                 // Dragging hands the file path to the drop target as a copy.
                 var data = new DataObject(DataFormats.FileDrop, new string[] { Path });

@@ -18,13 +18,13 @@ namespace Dordatia.Moon
             using (WebClient client = new WebClient())
             {
                 client.Headers.Add("Authorization", "Client-ID YOUR_IMGUR_CLIENT_ID");
-                // The file is sent as a base64 form field named image.
-                var collection = new NameValueCollection
-                {
-                    {"image", Convert.ToBase64String(File.ReadAllBytes(path))}
-                };
                 try
                 {
+                    // The file is sent as a base64 form field named image.
+                    var collection = new NameValueCollection
+                    {
+                        {"image", Convert.ToBase64String(File.ReadAllBytes(path))}
+                    };
                     var answer = await client.UploadValuesTaskAsync(new Uri("https://api.imgur.com/3/upload"), collection);
 
                     JObject obj = JObject.Parse(new StreamReader(new MemoryStream(answer)).ReadToEnd());
@@ -44,7 +44,7 @@ namespace Dordatia.Moon
                 }
                 catch (Exception exception)
                 {
-                    // Network and parsing errors are shown as a toast and not rethrown.
+                    // File, network and parsing errors are shown as a toast and not rethrown.
                     ToastWindow.ShowUploadErrorToast(exception.Message);
                 }
                 finally
