@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Input;
 using Dordatia.Utils;
-using WpfMenuItem = System.Windows.Forms.MenuItem;
+using FormsMenuItem = System.Windows.Forms.MenuItem;
 
 namespace Dordatia.Moon
 {
@@ -26,6 +26,6 @@ namespace Dordatia.Moon
         public Key Key { get; internal set; }
 
         public string KeyName => Key.ToString();
-        internal WpfMenuItem MenuItem { get; set; }
+        internal FormsMenuItem MenuItem { get; set; }
     }
 }

@@ -11,7 +11,7 @@ using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using Dordatia.Utils;
 using Sdrv;
-using WpfScreen = System.Windows.Forms.Screen;
+using FormsScreen = System.Windows.Forms.Screen;
 
 namespace Dordatia.Moon
 {
@@ -167,7 +167,7 @@ namespace Dordatia.Moon
         public void MakeScreenshot(string fileName)
         {
             // Uses the full bounds of the screen under the mouse pointer.
-            var screen = WpfScreen.FromPoint(System.Windows.Forms.Control.MousePosition);
+            var screen = FormsScreen.FromPoint(System.Windows.Forms.Control.MousePosition);
             MakeScreenshot(new Rect(0, 0, screen.Bounds.Width, screen.Bounds.Height), fileName);
         }
 
@@ -175,7 +175,7 @@ namespace Dordatia.Moon
         {
             // Captures the screen under the pointer and crops it to rect. The output is always
             // PNG, whatever ShouldUseJpeg says.
-            var bitmap = BitmapFactory.ConvertToPbgra32Format(Utils.CopyScreen(WpfScreen.FromPoint(System.Windows.Forms.Control.MousePosition)))
+            var bitmap = BitmapFactory.ConvertToPbgra32Format(Utils.CopyScreen(FormsScreen.FromPoint(System.Windows.Forms.Control.MousePosition)))
                 .Crop(rect);
             byte[] bytes = bitmap.ToPngBytes();
             // Creates any missing folders, such as a per-month one, and does nothing when they
@@ -186,7 +186,7 @@ namespace Dordatia.Moon
 
         public List<Tuple<int, int>> GetScreenResolutions()
         {
-            return WpfScreen.AllScreens.Select(x => Tuple.Create(x.Bounds.Width, x.Bounds.Height)).ToList();
+            return FormsScreen.AllScreens.Select(x => Tuple.Create(x.Bounds.Width, x.Bounds.Height)).ToList();
         }
 
         public OverlayCommand RegisterOverlayCommand(Key key, string caption, Action action)

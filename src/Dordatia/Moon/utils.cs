@@ -7,7 +7,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using Rectangle = System.Drawing.Rectangle;
-using WpfScreen = System.Windows.Forms.Screen;
+using FormsScreen = System.Windows.Forms.Screen;
 
 namespace Dordatia.Moon
 {
@@ -65,7 +65,7 @@ namespace Dordatia.Moon
             return System.Windows.Forms.SystemInformation.VirtualScreen;
         }
 
-        public static BitmapSource CopyScreen(WpfScreen screen)
+        public static BitmapSource CopyScreen(FormsScreen screen)
         {
             return CopyScreen(screen.Bounds);
         }
