@@ -183,8 +183,8 @@ namespace Sdrv
             }
 
             Microsoft.Win32.Registry.CurrentUser.DeleteSubKey(@"Software\" + AppName, false);
-            var groupFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), AppName);
-            if (Directory.Exists(groupFilename)) Directory.Delete(groupFilename, recursive: true);
+            var groupDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), AppName);
+            if (Directory.Exists(groupDirectory)) Directory.Delete(groupDirectory, recursive: true);
 
             MessageBox.Show("Dordatia.Moon should be uninstalled now.");
 

@@ -56,11 +56,11 @@ namespace Sdrv
 
         void RegisterStartMenu()
         {
-            var groupFilename = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), App.AppName);
-            Directory.CreateDirectory(groupFilename);
+            var groupDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), App.AppName);
+            Directory.CreateDirectory(groupDirectory);
 
-            var filename = Path.Combine(groupFilename, App.AppName + ".lnk");
-            var uninstallFilename = Path.Combine(groupFilename, "Uninstall " + App.AppName + ".lnk");
+            var filename = Path.Combine(groupDirectory, App.AppName + ".lnk");
+            var uninstallFilename = Path.Combine(groupDirectory, "Uninstall " + App.AppName + ".lnk");
             Utils.CreateShortcut(filename, App.AppDataFilename);
             // The uninstall shortcut runs the same exe with "-uninstall", which OnStartup checks.
             Utils.CreateShortcut(uninstallFilename, App.AppDataFilename, "-uninstall");

@@ -365,41 +365,41 @@ namespace Sdrv
             var builtAt = new DateTime(2000, 1, 1).Add(new TimeSpan(TimeSpan.TicksPerDay * version.Build + // days since 2000-01-01
                                                                     TimeSpan.TicksPerSecond * 2 * version.Revision)); // seconds since midnight, (multiply by 2), see csproj
 
-            var worth = DateTime.Now - builtAt;
+            var age = DateTime.Now - builtAt;
 
-            int timeComputed;
-            string worthText;
+            int count;
+            string unit;
 
-            if (worth.Days >= 7)
+            if (age.Days >= 7)
             {
-                timeComputed = worth.Days / 7;
-                worthText = "week";
+                count = age.Days / 7;
+                unit = "week";
             }
-            else if (worth.Days >= 1)
+            else if (age.Days >= 1)
             {
-                timeComputed = worth.Days;
-                worthText = "day";
+                count = age.Days;
+                unit = "day";
             }
-            else if (worth.Hours >= 1)
+            else if (age.Hours >= 1)
             {
-                timeComputed = worth.Hours;
-                worthText = "hour";
+                count = age.Hours;
+                unit = "hour";
             }
-            else if (worth.Minutes >= 1)
+            else if (age.Minutes >= 1)
             {
-                timeComputed = worth.Minutes;
-                worthText = "minute";
+                count = age.Minutes;
+                unit = "minute";
             }
             else
             {
-                timeComputed = worth.Seconds;
-                worthText = "second";
+                count = age.Seconds;
+                unit = "second";
             }
 
-            if (timeComputed > 1)
-                worthText += "s";
+            if (count > 1)
+                unit += "s";
 
-            return timeComputed + " " + worthText;
+            return count + " " + unit;
         }
 
         private void OpenLogFile()

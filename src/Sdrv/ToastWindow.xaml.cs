@@ -98,30 +98,30 @@ namespace Sdrv
 
                 Storyboard sb = new Storyboard();
 
-                DoubleAnimation o = new DoubleAnimation(0, 1, new Duration(TimeSpan.FromSeconds(0.3)));
-                Storyboard.SetTarget(o, this);
-                Storyboard.SetTargetProperty(o, new PropertyPath(OpacityProperty));
-                sb.Children.Add(o);
+                DoubleAnimation fadeIn = new DoubleAnimation(0, 1, new Duration(TimeSpan.FromSeconds(0.3)));
+                Storyboard.SetTarget(fadeIn, this);
+                Storyboard.SetTargetProperty(fadeIn, new PropertyPath(OpacityProperty));
+                sb.Children.Add(fadeIn);
 
                 // Slides up 50 px while fading in.
-                DoubleAnimation p = new DoubleAnimation(top + 50, top, new Duration(TimeSpan.FromSeconds(0.3)))
+                DoubleAnimation slideUp = new DoubleAnimation(top + 50, top, new Duration(TimeSpan.FromSeconds(0.3)))
                 {
                     EasingFunction = new ExponentialEase { EasingMode = EasingMode.EaseOut }
                 };
-                Storyboard.SetTarget(p, this);
-                Storyboard.SetTargetProperty(p, new PropertyPath(Window.TopProperty));
-                sb.Children.Add(p);
+                Storyboard.SetTarget(slideUp, this);
+                Storyboard.SetTargetProperty(slideUp, new PropertyPath(Window.TopProperty));
+                sb.Children.Add(slideUp);
 
                 _closeSb = new Storyboard();
 
                 // The progress bar shrinks to zero over timeout seconds; its completion closes the
                 // toast.
-                DoubleAnimation a = new DoubleAnimation(0, new Duration(TimeSpan.FromSeconds(timeout)));
+                DoubleAnimation countdown = new DoubleAnimation(0, new Duration(TimeSpan.FromSeconds(timeout)));
 
-                Storyboard.SetTarget(a, progress);
-                Storyboard.SetTargetProperty(a, new PropertyPath(WidthProperty));
-                _closeSb.Children.Add(a);
-                a.Completed += (s1, e1) => CloseToast();
+                Storyboard.SetTarget(countdown, progress);
+                Storyboard.SetTargetProperty(countdown, new PropertyPath(WidthProperty));
+                _closeSb.Children.Add(countdown);
+                countdown.Completed += (s1, e1) => CloseToast();
 
                 _closeSb.Begin();
                 sb.Begin();
@@ -160,10 +160,10 @@ namespace Sdrv
             // Stops a second click from starting another fade while one is running.
             CloseButton.IsEnabled = false;
             Storyboard sb = new Storyboard();
-            DoubleAnimation a = new DoubleAnimation(1, 0, new Duration(TimeSpan.FromSeconds(0.35)));
-            Storyboard.SetTarget(a, this);
-            Storyboard.SetTargetProperty(a, new PropertyPath(OpacityProperty));
-            sb.Children.Add(a);
+            DoubleAnimation fadeOut = new DoubleAnimation(1, 0, new Duration(TimeSpan.FromSeconds(0.35)));
+            Storyboard.SetTarget(fadeOut, this);
+            Storyboard.SetTargetProperty(fadeOut, new PropertyPath(OpacityProperty));
+            sb.Children.Add(fadeOut);
             sb.Completed += (s1, e1) => Close();
             sb.Begin();
         }

@@ -191,8 +191,8 @@ namespace Dordatia.Moon
 
         public OverlayCommand RegisterOverlayCommand(Key key, string caption, Action action)
         {
-            Assembly callingAssemblyName = Assembly.GetCallingAssembly();
-            string assemblyName = callingAssemblyName.GetName().Name;
+            Assembly callingAssembly = Assembly.GetCallingAssembly();
+            string assemblyName = callingAssembly.GetName().Name;
             string currentAssemblyName = Assembly.GetExecutingAssembly().FullName;
             // Each key may be bound once. A second binding is refused with a log line and a toast,
             // and returns null.
@@ -206,7 +206,7 @@ namespace Dordatia.Moon
             else
             {
                 // Bindings made by this assembly itself are not logged.
-                if (callingAssemblyName.FullName != currentAssemblyName)
+                if (callingAssembly.FullName != currentAssemblyName)
                 {
                     Log($"{assemblyName} bound overlay command '{caption}' to key [{key.ToString()}].");
                 }

@@ -22,13 +22,13 @@ namespace Dordatia.Utils
         {
             // Copied to a local so that a handler removed on another thread between the check and
             // the call cannot leave a null delegate to invoke.
-            PropertyChangedEventHandler dialog = this.PropertyChanged;
-            if (dialog != null)
+            PropertyChangedEventHandler handler = this.PropertyChanged;
+            if (handler != null)
             {
                 // One event per name, in the order given.
                 foreach (string propertyName in propertyNames)
                 {
-                    dialog(this, new PropertyChangedEventArgs(propertyName));
+                    handler(this, new PropertyChangedEventArgs(propertyName));
                 }
             }
         }
