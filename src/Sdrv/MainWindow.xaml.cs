@@ -38,7 +38,7 @@ namespace Sdrv
         private List<Theme> themes;
 
         private static int _uploads;
-        private bool      altPressed;
+        private bool altPressed;
 
         private globalKeyboardHook hook = new globalKeyboardHook();
 
@@ -108,7 +108,7 @@ namespace Sdrv
             else
             {
                 hook.FilterKeys = true;
-                Screenshot.Source = null; // decolerating
+                Screenshot.Source = null; // releases the captured screen
             }
         }
 
@@ -118,7 +118,7 @@ namespace Sdrv
                 key.SetValue(App.AppName, App.AppDataFilename);
         }
 
-        private void BrowseToScreensots()
+        private void BrowseToScreenshots()
         {
             var path = Api.Instance.GetScreenshotsPath();
 
@@ -284,7 +284,7 @@ namespace Sdrv
                     Dispatcher.Invoke(StartTakingScreenshot);
                 })),
                 new System.Windows.Forms.MenuItem("-"),
-                new System.Windows.Forms.MenuItem("Browse to screenshots", (s, e) => BrowseToScreensots()),
+                new System.Windows.Forms.MenuItem("Browse to screenshots", (s, e) => BrowseToScreenshots()),
                 new System.Windows.Forms.MenuItem("Start time-lapse recording", (s, e) => TimeLapseWindow.Open())
             });
 
@@ -306,7 +306,7 @@ namespace Sdrv
 
                 foreach (System.Windows.Forms.MenuItem menuItem in themesItem.MenuItems)
                     menuItem.Checked = ReferenceEquals(menuItem, item);
-                ((System.Windows.Forms.MenuItem) s).Checked = true;
+                item.Checked = true;
             })
             {Checked = ReferenceEquals(theme, x)}));
 
@@ -343,7 +343,7 @@ namespace Sdrv
             notifyIcon.ContextMenu.Popup += (s, e) =>
             {
                 checkForUpdateMenuItem.Text = "This build " + GetLastUpdated() + " old";
-                debugCommands.ToList().ForEach(x => x.Visible = Keyboard.IsKeyDown(System.Windows.Input.Key.LeftShift) || Keyboard.IsKeyDown(System.Windows.Input.Key.RightShift));
+                debugCommands.ToList().ForEach(x => x.Visible = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift));
             };
         }
 
@@ -444,9 +444,9 @@ namespace Sdrv
             return true;
         }
 
-        private System.Windows.Media.Imaging.BitmapSource GetScreenshotBitmap()
+        private BitmapSource GetScreenshotBitmap()
         {
-            var rect = Rect2.Rect;
+            var rect = SelectionRect.Rect;
 
             if (double.IsNaN(rect.Width) || double.IsNaN(rect.Height) || rect.Width == 0 || rect.Height == 0)
                 return null;
@@ -454,11 +454,11 @@ namespace Sdrv
             if (Screenshot.Source == null)
                 return null;
 
-            return BitmapFactory.ConvertToPbgra32Format((System.Windows.Media.Imaging.BitmapSource) Screenshot.Source)
+            return BitmapFactory.ConvertToPbgra32Format((BitmapSource) Screenshot.Source)
                                 .Crop(rect);
         }
 
-        private static byte[] EncodeBitmap(System.Windows.Media.Imaging.BitmapSource bmp)
+        private static byte[] EncodeBitmap(BitmapSource bmp)
         {
             return Api.Instance.ShouldUseJpeg() ? bmp.ToJpegBytes(Api.Instance.GetDefaultJpegQuality()) : bmp.ToPngBytes();
         }
@@ -471,7 +471,7 @@ namespace Sdrv
 
             origin = e.GetPosition(Screenshot);
 
-            Rect2.Rect = new Rect(origin.X, origin.Y, 0, 0);
+            SelectionRect.Rect = new Rect(origin.X, origin.Y, 0, 0);
         }
 
         private void Screenshot_MouseMove(object sender, MouseEventArgs e)
@@ -492,15 +492,15 @@ namespace Sdrv
                 if (dy < 0)
                     pty = origin.Y + dy;
 
-                Rect2.Rect = new Rect(ptx, pty, Math.Abs(dx), Math.Abs(dy));
+                SelectionRect.Rect = new Rect(ptx, pty, Math.Abs(dx), Math.Abs(dy));
                 Border.Rect = new Rect(ptx, pty, Math.Abs(dx), Math.Abs(dy));
 
 
                 Measures.Visibility = Visibility.Visible;
                 MeasuresX.Text = Math.Abs(dx).ToString();
                 MeasuresY.Text = Math.Abs(dy).ToString();
-                MeasuresTranslate.X = Rect2.Rect.Right + 10;
-                MeasuresTranslate.Y = Rect2.Rect.Bottom + 10;
+                MeasuresTranslate.X = SelectionRect.Rect.Right + 10;
+                MeasuresTranslate.Y = SelectionRect.Rect.Bottom + 10;
             }
         }
 
@@ -521,7 +521,7 @@ namespace Sdrv
             await SaveScreenshot(bmp, upload);
         }
 
-        private async Task SaveScreenshot(System.Windows.Media.Imaging.BitmapSource bmp, bool upload)
+        private async Task SaveScreenshot(BitmapSource bmp, bool upload)
         {
             YandexMetrica.ReportEvent("ScreenshotTaken", new Dictionary<string, bool> {{"forcedUpload", upload}});
 
@@ -569,8 +569,8 @@ namespace Sdrv
             Width = rect.Width;
             Height = rect.Height;
 
-            Rect1.Rect = new Rect(0, 0, Width, Height);
-            Rect2.Rect = new Rect();
+            ScreenRect.Rect = new Rect(0, 0, Width, Height);
+            SelectionRect.Rect = new Rect();
             Border.Rect = new Rect();
 
             Measures.Visibility = Visibility.Hidden;
@@ -587,7 +587,7 @@ namespace Sdrv
             return themes.FirstOrDefault(x => x.Id == Api.Instance.GetThemeId()) ?? themes.First();
         }
 
-        private void PlaceToClipboard(System.Windows.Media.Imaging.BitmapSource bmp)
+        private void PlaceToClipboard(BitmapSource bmp)
         {
             var dataObject = new DataObject();
             dataObject.SetData(DataFormats.Bitmap, bmp, true);
