@@ -87,9 +87,9 @@ namespace Dordatia.Moon
 
         public System.Windows.Forms.Keys GetScreenshotKey()
         {
-            // Keys.None (0) marks the key as not yet loaded. Without a stored value, Snapshot is
+            // Keys.None marks the key as not yet loaded. Without a stored value, Snapshot is
             // used.
-            if(_screenshotKey == 0)
+            if (_screenshotKey == System.Windows.Forms.Keys.None)
             {
                 _screenshotKey = (System.Windows.Forms.Keys)Registry.GetValue(App.RegistryKey, "Key", System.Windows.Forms.Keys.Snapshot);
             }
